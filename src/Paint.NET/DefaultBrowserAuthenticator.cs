@@ -138,6 +138,7 @@ namespace Twitter
             try
             {
                 Socket listenerSocket = new Socket(_ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.IP);
+                listenerSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listenerSocket.Bind(_ipEndPoint);
                 listenerSocket.Listen(100);
 
