@@ -33,10 +33,17 @@ namespace Twitter.Dialogs
                 AccountNameLabel.Text = PluginResources.Twitter_LoadingAccountNameLabelText;
                 if (NativeMethods.IsConnectedToInternet())
                 {
-                    IAuthenticatedUser adminUser = await AuthenticationManager.AuthenticatedClient.Users.GetAuthenticatedUserAsync();
-                    if (adminUser != null)
+                    try
                     {
-                        AccountNameLabel.Text = adminUser.ScreenName;
+                        IAuthenticatedUser adminUser = await AuthenticationManager.AuthenticatedClient.Users.GetAuthenticatedUserAsync();
+                        if (adminUser != null)
+                        {
+                            AccountNameLabel.Text = adminUser.ScreenName;
+                        }
+                    }
+                    // Bury exceptions so we don't crash the host application; the user can still sign out
+                    catch (Exception)
+                    {
                     }
                 }
 
