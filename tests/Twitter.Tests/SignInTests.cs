@@ -35,12 +35,11 @@ namespace Twitter.Tests
         [Fact]
         public void BrowserReturningWithoutVerifierIsNoSignIn()
         {
-            using (var authenticator = new DefaultBrowserAuthenticator())
-            {
-                Assert.True(authenticator.SignInAsync(new Uri("http://127.0.0.1:8080/?denied=x")).Join(SignInTimeout));
-                Assert.False(authenticator.SignInSuccess);
-                Assert.Equal("/?denied=x", authenticator.AuthParams);
-            }
+            // Not disposed, as in the plug-in: the accept callback may still be finishing when the thread ends
+            var authenticator = new DefaultBrowserAuthenticator();
+            Assert.True(authenticator.SignInAsync(new Uri("http://127.0.0.1:8080/?denied=x")).Join(SignInTimeout));
+            Assert.False(authenticator.SignInSuccess);
+            Assert.Equal("/?denied=x", authenticator.AuthParams);
         }
 
         [Fact]
