@@ -128,7 +128,7 @@ namespace Twitter
                 // Parse the JSON response, extract the id_str element.
                 var responseContent = httpResponse.Content.ReadAsStringAsync().Result;
                 var responseJSON = JsonConvert.DeserializeObject<JObject>(responseContent);
-                var idStr = ((JToken)responseJSON).Value<string>("id_str");
+                var idStr = responseJSON.Value<string>("id_str");
 
                 if (!string.IsNullOrEmpty(idStr))
                 {
@@ -161,7 +161,7 @@ namespace Twitter
             {
                 var responseContent = httpResponse.Content.ReadAsStringAsync().Result;
                 var responseJSON = JsonConvert.DeserializeObject<JObject>(responseContent);
-                return ((JToken)responseJSON).Value<string>("screen_name");
+                return responseJSON.Value<string>("screen_name");
             }
 
             return string.Empty;
