@@ -35,10 +35,10 @@ namespace Twitter.Dialogs
                 {
                     try
                     {
-                        IAuthenticatedUser adminUser = await AuthenticationManager.AuthenticatedClient.Users.GetAuthenticatedUserAsync();
-                        if (adminUser != null)
+                        IAuthenticatedUser authenticatedUser = await AuthenticationManager.AuthenticatedClient.Users.GetAuthenticatedUserAsync();
+                        if (authenticatedUser != null)
                         {
-                            AccountNameLabel.Text = adminUser.ScreenName;
+                            AccountNameLabel.Text = authenticatedUser.ScreenName;
                         }
                     }
                     // Bury exceptions so we don't crash the host application; the user can still sign out
